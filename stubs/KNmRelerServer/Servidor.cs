@@ -175,10 +175,9 @@ namespace KNmRelerServer
 
         public int EjecutarSQL(object[] pDataIN, out object[] pDataOUT, out string pStError)
         {
-            Verificar();
             try
             {
-                pDataOUT = PrimeraFila(Consultar((string)pDataIN[0], pDataIN.Skip(1).ToArray()));
+                Generic(pDataIN, out pDataOUT);
                 pStError = "";
                 return 0;
             }
