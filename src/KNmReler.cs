@@ -293,8 +293,8 @@ namespace KNmRelerBD
 
         /// <summary>
         /// This needs both Set_Appserver and ProgramLogin to have run earlier, because it replays
-        /// their stored arguments. A login result of 1 is treated as failure and reported with the
-        /// server's error text. A result of 0 lets the retry proceed.
+        /// their stored arguments. A login result of 1, a refusal or a dropped login, is treated as
+        /// failure and reported with its error text. A result of 0 lets the retry proceed.
         /// </summary>
         private void InicializaServer()
         {
@@ -318,8 +318,8 @@ namespace KNmRelerBD
 
         /// <summary>
         /// The payload is stored before the cast so InicializaServer can replay it. It must be an
-        /// object array. On a communication failure or timeout this returns 0 with the exception
-        /// text in p_txtError instead of throwing.
+        /// object array. On a communication failure or timeout this returns 1, as a failed login, with
+        /// the exception text in p_txtError instead of throwing.
         /// </summary>
         public int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError)
         {
@@ -340,13 +340,13 @@ namespace KNmRelerBD
             {
                 p_data_out = 0;
                 p_txtError = cEx.Message;
-                return 0;
+                return 1;
             }
             catch (TimeoutException timeEx)
             {
                 p_data_out = 0;
                 p_txtError = timeEx.Message;
-                return 0;
+                return 1;
             }
             catch (Exception ex)
             {

@@ -77,7 +77,7 @@ namespace KNmRelerBD.Tests
 
             // Mono's CreateChannel connects at once, so the stand-in stops after Set_Appserver.
             host.Abort();
-            Assert.Equal(0, otro.ProgramLogin(new object[] { "admin", "clave" }, out datos, out error));
+            Assert.Equal(1, otro.ProgramLogin(new object[] { "admin", "clave" }, out datos, out error));
             Assert.False(string.IsNullOrEmpty(error));
         }
 
