@@ -311,7 +311,9 @@ namespace KNmRelerBD
             g_valueB = valueB;
 
             // Builds a new session channel for the given values. Any previous channel in the field
-            // is replaced.
+            // is aborted and replaced.
+            if (com != null)
+                ((IClientChannel)com).Abort();
             com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmRelerWCF>(valueA, valueB).Channel;
 
         }
