@@ -12,7 +12,7 @@ namespace KNmRelerBD
     [Guid("7BA8E838-B642-4313-BAD5-4C7EE931EE50")]
     public interface IKNmReler
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string pStServidor, string pStPuerto);
         /// <summary>
         /// Must be called after Set_Appserver. A result of 1 is what KNmReler treats as a failed
         /// login when it reconnects.

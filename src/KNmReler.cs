@@ -34,8 +34,8 @@ namespace KNmRelerBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_servidor;
+        private string g_puerto;
 
         /// <summary>
         /// Retries once after a CommunicationException or TimeoutException by reconnecting and
@@ -298,23 +298,23 @@ namespace KNmRelerBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_puerto);
             if(ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
                 throw new System.Runtime.InteropServices.COMException(g_Txterror);
         }
 
         private void OnChannelFaulted(object sender, EventArgs e) { }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string pStServidor, string pStPuerto)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_servidor = pStServidor;
+            g_puerto = pStPuerto;
 
-            // Builds a new session channel for the given values. Any previous channel in the field
-            // is aborted and replaced.
+            // Builds a new session channel for the given server and port. Any previous channel in
+            // the field is aborted and replaced.
             if (com != null)
                 ((IClientChannel)com).Abort();
-            com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmRelerWCF>(valueA, valueB).Channel;
+            com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmRelerWCF>(pStServidor, pStPuerto).Channel;
 
         }
 
