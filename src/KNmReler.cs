@@ -44,18 +44,18 @@ namespace KNmRelerBD
         /// </summary>
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
-            object TEMP_Object;
+            object result_val;
 
             try
             {
-                TEMP_Object = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                result_val = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
 
                 // A null result is returned as DBNull so the COM caller receives a database null
                 // rather than an empty variant.
-                if (TEMP_Object == null)
+                if (result_val == null)
                     return DBNull.Value;
                 else
-                    return TEMP_Object;
+                    return result_val;
             }
             catch (FaultException fEx)
             {
@@ -66,22 +66,22 @@ namespace KNmRelerBD
                 // Reconnecting opens a new session. Any server-side session state held by the
                 // failed channel is lost before the call is repeated.
                 InicializaServer();
-                TEMP_Object = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                result_val = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
 
-                if (TEMP_Object == null)
+                if (result_val == null)
                     return DBNull.Value;
                 else
-                    return TEMP_Object;
+                    return result_val;
             }
             catch (TimeoutException timeEx)
             {
                 InicializaServer();
-                TEMP_Object = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                result_val = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
 
-                if (TEMP_Object == null)
+                if (result_val == null)
                     return DBNull.Value;
                 else
-                    return TEMP_Object;
+                    return result_val;
             }
             catch (Exception ex)
             {
@@ -114,15 +114,15 @@ namespace KNmRelerBD
                 _temp_params[0] = Params;
             }
 
-            object TEMP_Object;
+            object result_val;
 
             try
             {
-                TEMP_Object = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref _temp_params, ref OwnerData);
+                result_val = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref _temp_params, ref OwnerData);
                 // After every successful call the caller's Params is reset to an empty string, and
                 // any parameter values the service returns in the array are discarded.
                 Params = "";
-                return TEMP_Object;
+                return result_val;
 
             }
             catch (FaultException fEx)
@@ -132,16 +132,16 @@ namespace KNmRelerBD
             catch (CommunicationException cEx)
             {
                 InicializaServer();
-                TEMP_Object = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref _temp_params, ref OwnerData);
+                result_val = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref _temp_params, ref OwnerData);
                 Params = "";
-                return TEMP_Object;
+                return result_val;
             }
             catch (TimeoutException timeEx)
             {
                 InicializaServer();
-                TEMP_Object = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref _temp_params, ref OwnerData);
+                result_val = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref _temp_params, ref OwnerData);
                 Params = "";
-                return TEMP_Object;
+                return result_val;
             }
             catch (Exception ex)
             {
