@@ -477,8 +477,7 @@ namespace KNmRelerBD
             try
             {
                 object[] data_in = (object[])pDataIN;
-                int result_val = com.GenerarRMT(data_in);
-                return result_val;
+                return com.GenerarRMT(data_in);
             }
             catch (FaultException fEx)
             {
